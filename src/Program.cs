@@ -57,9 +57,7 @@ namespace Ixtelin.AxonRetentionReporter
                 var config = new ConfigurationBuilder().AddJsonFile("appsettings.json", true, false).Build();
                 IConfigurationSection? UIsection = config.GetSection("WebWindowStartupSettings");
 
-                // GetSection never returns null, so a missing section leads to an empty domain and
-                // a silent exit rather than the message below.
-                if (UIsection != null)
+                if (UIsection.Exists())
                 {
                     string? webApiUrl = UIsection.GetSection("WebServiceDomain").Value;
                     if (!string.IsNullOrEmpty(webApiUrl))
