@@ -9,11 +9,11 @@ namespace IxtelinSequoia.SequoiaEnvironmentManager
 {
     public class EnvironmentManager
     {
-        private readonly ISequoiaLogger? _logger;
-
+        /// <summary>
+        /// The logger is accepted for the callers' sake; nothing here writes to it.
+        /// </summary>
         public EnvironmentManager(ISequoiaLogger? logger)
         {
-            _logger = logger;
         }
 
         /// <summary>
