@@ -132,11 +132,14 @@ namespace Ixtelin.AxonRetentionReporter
                                 var client = new KinesisClient(webApiUrl);
 
                                 Console.WriteLine("begin to send......");
-                                // Waits at most 10 seconds. The outcome is not checked, so a
-                                // timeout or a failed send still falls through to setting the
-                                // flag.
-                                client.SendDataAsync(action, curVersion, devicefp, unixTimestamp, dic, uuid)
-                                    .Wait(10000);
+                                // Waits at most 10 seconds. A timeout or a failed send leaves the
+                                // flag unset, so a later run sends again.
+                                if (!client.SendDataAsync(action, curVersion, devicefp, unixTimestamp, dic, uuid)
+                                    .Wait(10000))
+                                {
+                                    Console.WriteLine("send timed out");
+                                    return;
+                                }
 
                                 Console.WriteLine("end sending, modify flag");
                                 // Writes an integer 1 (DWORD), while the check above compares the

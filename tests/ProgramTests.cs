@@ -22,6 +22,7 @@ namespace Ixtelin.AxonRetentionReporter.Tests
         private const string StsDomain = "http://127.0.0.1:5080";
         private const string KinesisEndpoint = "http://127.0.0.1:4567";
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;
+        private string _kinesisEndpoint = KinesisEndpoint;
 
         public void Dispose() => Directory.Delete(_root, true);
 
@@ -41,7 +42,7 @@ namespace Ixtelin.AxonRetentionReporter.Tests
             start.ArgumentList.Add(Path.Combine(folder, "AxonRetentionReporter.dll"));
             args.ToList().ForEach(start.ArgumentList.Add);
             start.Environment["STUB_REGISTRY_DIR"] = _root;
-            start.Environment["AWS_ENDPOINT_URL"] = KinesisEndpoint;
+            start.Environment["AWS_ENDPOINT_URL"] = _kinesisEndpoint;
             using var process = Process.Start(start)!;
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
@@ -78,6 +79,11 @@ namespace Ixtelin.AxonRetentionReporter.Tests
         {
             var uuid = Guid.NewGuid().ToString();
             SeedKey(new { ReportStatus = "0", CurrentVersion = "2.1.0", OldVersion = "2.0.5", UUID = uuid });
+
+            _kinesisEndpoint = "http://127.0.0.1:1";
+            Assert.DoesNotContain("done", Run("-upgrade"));
+            Assert.Equal("0", JsonDocument.Parse(File.ReadAllText(KeyFile)).RootElement.GetProperty("ReportStatus").ToString());
+            _kinesisEndpoint = KinesisEndpoint;
 
             Assert.EndsWith("done", Run("-upgrade").Trim());
             Assert.Equal(1, JsonDocument.Parse(File.ReadAllText(KeyFile)).RootElement.GetProperty("ReportStatus").GetInt32());

@@ -27,7 +27,7 @@ namespace Ixtelin.Kinesis
         }
 
         /// <summary>
-        /// Never throws: a failed fetch or put is written as one line to standard error.
+        /// A failed fetch or put is written as one line to standard error and thrown on.
         /// </summary>
         public async Task SendDataAsync(string eventId, string sessionId, string uuid, string userToken, string appVersion,
             string deviceFingerprint, double timestamp, string eventType, string action, string label, int value,
@@ -57,6 +57,7 @@ namespace Ixtelin.Kinesis
             catch (Exception e)
             {
                 Console.Error.WriteLine("send failed: " + e.Message);
+                throw;
             }
         }
     }
