@@ -28,6 +28,8 @@ namespace Ixtelin.AxonRetentionReporter.Tests
 
         private string KeyFile => Path.Combine(_root, "CurrentUser", "Software", "Ixtelin", "GalsaRio.json");
 
+        private JsonElement ReportStatus => JsonDocument.Parse(File.ReadAllText(KeyFile)).RootElement.GetProperty("ReportStatus");
+
         private void SeedKey(object values)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(KeyFile)!);
@@ -82,11 +84,11 @@ namespace Ixtelin.AxonRetentionReporter.Tests
 
             _kinesisEndpoint = "http://127.0.0.1:1";
             Assert.DoesNotContain("done", Run("-upgrade"));
-            Assert.Equal("0", JsonDocument.Parse(File.ReadAllText(KeyFile)).RootElement.GetProperty("ReportStatus").ToString());
+            Assert.Equal("0", ReportStatus.ToString());
             _kinesisEndpoint = KinesisEndpoint;
 
             Assert.EndsWith("done", Run("-upgrade").Trim());
-            Assert.Equal(1, JsonDocument.Parse(File.ReadAllText(KeyFile)).RootElement.GetProperty("ReportStatus").GetInt32());
+            Assert.Equal(1, ReportStatus.GetInt32());
             Assert.DoesNotContain("begin to send", Run("-upgrade"));
 
             var record = Assert.Single(await ReadRecords(uuid));
