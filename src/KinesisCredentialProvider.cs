@@ -49,8 +49,8 @@ namespace Ixtelin.AxonRetentionReporter
                 using var httpClient = HttpClientFactory.Create();
                 {
                     var request = await httpClient.SendAsync(message, cancelToken);
-                    var responsefStr = await request.Content.ReadAsStringAsync(cancelToken);
-                    var data = HttpUtility.GetResposeData(responsefStr);
+                    var responseStr = await request.Content.ReadAsStringAsync(cancelToken);
+                    var data = HttpUtility.GetResponseData(responseStr);
 
                     clientIp = data.GetProperty("ip").ToString();
                     arn = data.GetProperty("arn").ToString();

@@ -17,9 +17,9 @@ namespace Ixtelin.AxonRetentionReporter
     /// </summary>
     internal static class Program
     {
-        public const string InstallCommond = "-install";
-        public const string UnintallCommond = "-uninstall";
-        public const string UpgradeCommond = "-upgrade";
+        public const string InstallCommand = "-install";
+        public const string UninstallCommand = "-uninstall";
+        public const string UpgradeCommand = "-upgrade";
         static void Main(string[] args)
         {
             // No arguments exit silently, without printing.
@@ -30,15 +30,15 @@ namespace Ixtelin.AxonRetentionReporter
             var action = string.Empty;
             // The checks run in this order, so an argument list holding both install and upgrade
             // reports Install.
-            if (Exist(args,InstallCommond))
+            if (Exist(args,InstallCommand))
             {
                 action = "Install";
             }
-            else if (Exist(args, UnintallCommond))
+            else if (Exist(args, UninstallCommand))
             {
                 action = "Uninstall";
             }
-            else if(Exist(args, UpgradeCommond))
+            else if(Exist(args, UpgradeCommand))
             {
                 action = "Upgrade";
             }

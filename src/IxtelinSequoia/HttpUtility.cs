@@ -35,7 +35,7 @@ namespace IxtelinSequoia.CommonUtility
         /// <summary>
         /// The element under "data" of a reply shaped {"data": {...}}.
         /// </summary>
-        public static JsonElement GetResposeData(string response)
+        public static JsonElement GetResponseData(string response)
         {
             return JsonSerializer.Deserialize<JsonElement>(response).GetProperty("data");
         }
