@@ -48,8 +48,8 @@ namespace Ixtelin.AxonRetentionReporter
 
                 using var httpClient = HttpClientFactory.Create();
                 {
-                    var request = await httpClient.SendAsync(message, cancelToken);
-                    var responseStr = await request.Content.ReadAsStringAsync(cancelToken);
+                    var response = await httpClient.SendAsync(message, cancelToken);
+                    var responseStr = await response.Content.ReadAsStringAsync(cancelToken);
                     var data = HttpUtility.GetResponseData(responseStr);
 
                     clientIp = data.GetProperty("ip").ToString();

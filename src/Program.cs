@@ -90,7 +90,7 @@ namespace Ixtelin.AxonRetentionReporter
                                     }
                                 }
 
-                                var dic = new Dictionary<string, string>();
+                                var dimensions = new Dictionary<string, string>();
                                 var oldVersion = string.Empty;
                                 if (action == "Upgrade")
                                 {
@@ -105,7 +105,7 @@ namespace Ixtelin.AxonRetentionReporter
                                     }
                                     // On upgrade the key is always added, even with an empty value
                                     // when OldVersion is absent.
-                                    dic.Add("InstalledVersion", oldVersion);
+                                    dimensions.Add("InstalledVersion", oldVersion);
                                 }
                                 // An empty or missing UUID is passed on as null.
                                 string? uuid = null;
@@ -134,7 +134,7 @@ namespace Ixtelin.AxonRetentionReporter
                                 Console.WriteLine("begin to send......");
                                 // Waits at most 10 seconds. A timeout or a failed send leaves the
                                 // flag unset, so a later run sends again.
-                                if (!client.SendDataAsync(action, curVersion, devicefp, unixTimestamp, dic, uuid)
+                                if (!client.SendDataAsync(action, curVersion, devicefp, unixTimestamp, dimensions, uuid)
                                     .Wait(10000))
                                 {
                                     Console.WriteLine("send timed out");
