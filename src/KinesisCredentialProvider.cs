@@ -28,7 +28,6 @@ namespace Ixtelin.AxonRetentionReporter
           CancellationToken cancelToken)
         {
             var dictHeader = new Dictionary<string, object>();
-            var token = userToken;
 
             var clientIp = string.Empty;
             var arn = string.Empty;
@@ -44,9 +43,9 @@ namespace Ixtelin.AxonRetentionReporter
             // empty and the check below decides the outcome.
             try
             {
-                var message = HttpUtility.CreateRequestMessage(HttpMethod.Get, _apiPath, contentString, isAppGWV2, dictHeader, token);
+                var message = HttpUtility.CreateRequestMessage(HttpMethod.Get, _apiPath, contentString, isAppGWV2, dictHeader, userToken);
 
-                using var httpClient = HttpClientFactory.Create();
+                using (var httpClient = HttpClientFactory.Create())
                 {
                     var response = await httpClient.SendAsync(message, cancelToken);
                     var responseStr = await response.Content.ReadAsStringAsync(cancelToken);
