@@ -123,11 +123,10 @@ namespace Ixtelin.AxonRetentionReporter
                                 var mgr = new EnvironmentManager(logger);
                                 var devicefp = mgr.GetDeviceFingerPrint().Result;
 
-                                // 621355968000000000 is the tick count at 1970-01-01 UTC, and a
-                                // tick is 100 ns. So the result is Unix seconds with millisecond
-                                // precision, for example 1700000000.123.
+                                // Unix seconds with millisecond precision, for example
+                                // 1700000000.123.
                                 var unixTimestamp =
-                                    Math.Round((DateTime.UtcNow.Ticks - 621355968000000000) / 10000000.0, 3);
+                                    Math.Round((DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / (double)TimeSpan.TicksPerSecond, 3);
 
                                 var client = new KinesisClient(webApiUrl);
 
