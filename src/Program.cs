@@ -126,7 +126,7 @@ namespace Ixtelin.AxonRetentionReporter
                                 // Unix seconds with millisecond precision, for example
                                 // 1700000000.123.
                                 var unixTimestamp =
-                                    Math.Round((DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / (double)TimeSpan.TicksPerSecond, 3);
+                                    Math.Round((DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds, 3);
 
                                 var client = new KinesisClient(webApiUrl);
 
